@@ -45,7 +45,7 @@ public class SetupTests : IDisposable
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        output.Clear();
+        lock (output) output.Clear();
         panel = Process.Start(new ProcessStartInfo("python3", $"{Root}/stubs/panel.py --port {port} --downloads {work} {arguments}") { UseShellExecute = false, RedirectStandardOutput = true });
         panel.OutputDataReceived += (sender, line) => { lock (output) output.Add(line.Data); };
         panel.BeginOutputReadLine();
