@@ -25,7 +25,7 @@ class Setup : Form
     /// Serves as the installed-check in Install and as the executable for the config and ID
     /// commands.
     /// </summary>
-    static string rd = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "RustDesk", "rustdesk.exe");
+    static string rustdesk = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "RustDesk", "rustdesk.exe");
     TextBox link = new TextBox { Width = 510 };
     Label state = new Label { Width = 510, Height = 90 };
     Button next = new Button { Text = "Проверить приглашение", AutoSize = true };
@@ -73,14 +73,14 @@ class Setup : Form
     {
         // An existing executable skips the download entirely. Otherwise the MSI goes into a fresh
         // GUID-named temp folder.
-        if (File.Exists(rd)) return; var directory = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")); Directory.CreateDirectory(directory); var package = Path.Combine(directory, "RustDesk.msi");
+        if (File.Exists(rustdesk)) return; var directory = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")); Directory.CreateDirectory(directory); var package = Path.Combine(directory, "RustDesk.msi");
         // The digest is compared as lowercase hex without dashes, and a mismatch throws before
         // msiexec runs. msiexec itself runs elevated.
         try { using (var client = new WebClient()) client.DownloadFile("https://github.com/rustdesk/rustdesk/releases/download/1.5.5/rustdesk-1.5.5-x86_64.msi", package); using (var sha = SHA256.Create()) using (var stream = File.OpenRead(package)) if (BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant() != "ce62a2b8a9071c295eb7a8661854005caeca502a27d99fee377ebc5e775efa8b") throw new Exception("Ошибка проверки MSI."); Run(Path.Combine(Environment.SystemDirectory, "msiexec.exe"), "/i \"" + package + "\" /norestart", true); }
         finally { File.Delete(package); Directory.Delete(directory); }
         // Turns an install that exited with code 0 but left no executable at the expected path
         // into an error.
-        if (!File.Exists(rd)) throw new Exception("RustDesk не найден в Program Files.");
+        if (!File.Exists(rustdesk)) throw new Exception("RustDesk не найден в Program Files.");
     }
     async void Start(object sender, EventArgs e)
     {
@@ -102,7 +102,7 @@ class Setup : Form
             state.Text = "Следуйте инструкциям установщика и подтвердите изменение сервера в Windows.";
             // Polls --get-id up to 10 times with 1200 ms pauses, about 12 seconds plus run time.
             // Only output of 6 to 16 digits is accepted.
-            var id = await Task.Run(delegate { Install(); Run(rd, "--config host=" + address + ",key=" + key + ",relay=" + address + ":21117,", true); for (int i = 0; i < 10; i++) { Thread.Sleep(1200); var value = Run(rd, "--get-id", false); if (Regex.IsMatch(value, @"^[0-9]{6,16}$")) return value; } throw new Exception("Не удалось получить ID. Откройте RustDesk и введите ID на странице приглашения."); });
+            var id = await Task.Run(delegate { Install(); Run(rustdesk, "--config host=" + address + ",key=" + key + ",relay=" + address + ":21117,", true); for (int i = 0; i < 10; i++) { Thread.Sleep(1200); var value = Run(rustdesk, "--get-id", false); if (Regex.IsMatch(value, @"^[0-9]{6,16}$")) return value; } throw new Exception("Не удалось получить ID. Откройте RustDesk и введите ID на странице приглашения."); });
             state.Text = "Ваш ID: " + id;
             if (MessageBox.Show("Передать ID " + id + " администратору " + origin + "? Пока это окно открыто, панель видит сигнал активности.", "Подтверждение регистрации", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
             ping = (await Task.Run(() => Api("join", token, id)))["ping"]; link.Clear(); next.Visible = false; state.Text = "Готово. Ваш ID: " + id + ". Окно можно закрыть. Для прекращения доступа остановите службу RustDesk и смените постоянный пароль, если он задан.";
